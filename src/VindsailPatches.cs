@@ -64,3 +64,13 @@ internal static class VindsailHands
         return flight == null || !flight.IsOpen;
     }
 }
+
+/// <summary>Registers the Vindsail and its recipe when the game's item database wakes.</summary>
+[HarmonyPatch(typeof(ObjectDB), "Awake")]
+internal static class VindsailRegister
+{
+    private static void Postfix(ObjectDB __instance)
+    {
+        VindsailItem.Register(__instance);
+    }
+}
