@@ -15,7 +15,6 @@ public class Host
     private const float Frame = 0.02f;
     private static readonly List<GameObject> s_world = new List<GameObject>();
     private static GameObject s_loader;
-    private Player m_remote;
 
     public Host()
     {
@@ -53,6 +52,7 @@ public class Host
     }
 
     public Player Player { get; }
+    public Player Remote { get; private set; }
 
     public static void Main()
     {
@@ -117,11 +117,11 @@ public class Host
                 Chat.instance.m_open = arg == "open";
                 break;
             case "remote":
-                m_remote = Spawn("Remote", Player.GetComponent<ZNetView>());
-                m_remote.transform.position = new Vector3(3f, 40f, -3f);
+                Remote = Spawn("Remote", Player.GetComponent<ZNetView>());
+                Remote.transform.position = new Vector3(3f, 40f, -3f);
                 break;
             default:
-                System.Console.WriteLine("commands: give Q, equip, unequip, press B, hold B, release B, look Y, wait S, stamina N, attack, chat open|close, remote");
+                System.Console.WriteLine("unknown command; see the README");
                 break;
         }
     }
@@ -159,7 +159,7 @@ public class Host
             $"t={Time.time:0.00} pos={Player.transform.position} vel={Player.GetComponent<Rigidbody>().linearVelocity} stamina={Player.GetStamina():0.0} health={Player.m_health:0.0}")
             + $" open={Player.GetComponent<ZNetView>().GetZDO().GetBool("VindsailOpen", false)} shown={Canopy(Player)}"
             + $" sound={(sound != null && sound.isPlaying ? sound.clip.name : "-")} label=\"{string.Join(" | ", GUI.Drawn)}\"";
-        System.Console.WriteLine(m_remote == null ? line : line + " remote=" + Canopy(m_remote));
+        System.Console.WriteLine(Remote == null ? line : line + " remote=" + Canopy(Remote));
     }
 
     /// <summary>The canopy that a copy of a player shows: no, or its tint and its up, which leans into a bank.</summary>

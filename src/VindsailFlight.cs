@@ -102,6 +102,7 @@ public class VindsailFlight : MonoBehaviour
             if (m_open) Shut(false);
             else if (Pressed() && Airborne() && VindsailItem.Carried(m_player) != null) Say("Equip the Vindsail.");
             Show(false);
+            Publish();
             return;
         }
 
@@ -117,6 +118,7 @@ public class VindsailFlight : MonoBehaviour
         {
             Shut(false);
             Show(false);
+            Publish();
             return;
         }
 

@@ -11,6 +11,7 @@ public class Character : MonoBehaviour
     private Rigidbody m_body;
     private float m_maxAirAltitude;
     private bool m_onGround;
+    private bool m_jump;
     private Vector3 m_lookDir = Vector3.forward;
     public float m_health = 100f;
 
@@ -23,6 +24,9 @@ public class Character : MonoBehaviour
     public void SetLookDir(Vector3 dir) => m_lookDir = dir;
 
     protected void BindBody() => m_body = GetComponent<Rigidbody>();
+
+    /// <summary>The local player's Jump is read each frame and taken by the next motion step, as the game does.</summary>
+    private void Update() => m_jump |= this == Player.m_localPlayer && ZInput.GetButtonDown("Jump");
 
     /// <summary>
     /// Only the owner moves its character: ground contact, then motion, then the body moves by its velocity
@@ -94,8 +98,9 @@ public class Character : MonoBehaviour
             if (ZInput.GetButton("Right")) walk += right;
             if (ZInput.GetButton("Left")) walk -= right;
             vel = walk.normalized * 5f;
-            if (ZInput.GetButtonDown("Jump")) vel.y = 8f;
+            if (m_jump) vel.y = 8f;
         }
+        m_jump = false;
         m_body.linearVelocity = vel;
     }
 }
