@@ -60,7 +60,15 @@ public class Host
         for (string line = System.Console.ReadLine(); line != null; line = System.Console.ReadLine())
         {
             System.Console.WriteLine("> " + line);
-            host.Do(line);
+            try
+            {
+                host.Do(line);
+            }
+            catch (Exception error) when (error is FormatException or ArgumentException)
+            {
+                // A command without its number, or equip with nothing to equip.
+                System.Console.WriteLine(error.Message);
+            }
         }
     }
 

@@ -22,7 +22,7 @@ public class FlightTests
         return host;
     }
 
-    /// <summary>The sail of that quality opened 2.7 m below the top of the jump.</summary>
+    /// <summary>The sail of that quality opened about 3 m below the top of the jump.</summary>
     private static Host Open(int quality, params string[] after) => Jump($"give {quality}|equip", 1.6f, after);
 
     private static bool IsOpen(Host host) => host.Player.GetComponent<VindsailFlight>().IsOpen;
