@@ -179,7 +179,6 @@ public class Piece : MonoBehaviour
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
