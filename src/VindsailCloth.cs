@@ -9,7 +9,7 @@ using UnityEngine;
 public class VindsailCloth : MonoBehaviour
 {
     /// <summary>
-    /// The canopy grid is 10 cells across and 6 along, so the mesh has 11 × 7 = 77 vertices.
+    /// The canopy grid is 10 cells across and 6 along, so each face has 11 × 7 = 77 vertices.
     /// </summary>
     private const int Across = 10;
     private const int Along = 6;
@@ -185,8 +185,10 @@ public class VindsailCloth : MonoBehaviour
         // There is one more vertex than cells on each axis.
         int cols = Across + 1;
         int rows = Along + 1;
-        Vector3[] verts = new Vector3[cols * rows];
-        Vector2[] uvs = new Vector2[cols * rows];
+        // The underside gets its own copy of the vertices, so its normals do not cancel the top's.
+        int under = cols * rows;
+        Vector3[] verts = new Vector3[under * 2];
+        Vector2[] uvs = new Vector2[under * 2];
         float width = 3.3f;
         float depth = 1.85f;
         for (int r = 0; r < rows; r++)
@@ -203,8 +205,8 @@ public class VindsailCloth : MonoBehaviour
                 // 0.42 × 0.55 = 0.23 at the front and 0.42 at the back.
                 float belly = (1f - Mathf.Pow(x / (width * 0.5f), 2f)) * 0.42f * (0.55f + 0.45f * t);
                 int i = r * cols + c;
-                verts[i] = new Vector3(x, belly, z);
-                uvs[i] = new Vector2(s, t);
+                verts[i] = verts[under + i] = new Vector3(x, belly, z);
+                uvs[i] = uvs[under + i] = new Vector2(s, t);
             }
         }
         // Each quad is written twice with opposite winding so both faces render, giving 10 × 6 ×
@@ -221,9 +223,9 @@ public class VindsailCloth : MonoBehaviour
                 int e = d + 1;
                 tris[n++] = a; tris[n++] = d; tris[n++] = b;
                 tris[n++] = b; tris[n++] = d; tris[n++] = e;
-                // This is the same quad with reversed winding, for the underside.
-                tris[n++] = a; tris[n++] = b; tris[n++] = d;
-                tris[n++] = b; tris[n++] = e; tris[n++] = d;
+                // This is the same quad with reversed winding on the copy, for the underside.
+                tris[n++] = under + a; tris[n++] = under + b; tris[n++] = under + d;
+                tris[n++] = under + b; tris[n++] = under + e; tris[n++] = under + d;
             }
         }
         Mesh mesh = new Mesh();

@@ -93,6 +93,8 @@ public class VindsailFlight : MonoBehaviour
         {
             // There is no pin here, so the fall peak keeps its last pinned value.
             Shut(false);
+            Show(false);
+            Publish();
             return;
         }
 

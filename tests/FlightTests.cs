@@ -148,16 +148,26 @@ public class FlightTests
         Assert.True(host.Player.StartAttack(null, false));
     }
 
-    [Fact]
-    public void ARemoteCopyShowsTheOwnersTierAndHidesWhenTheSailIsUnequipped()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ARemoteCopyShowsTheOwnersTierAndHidesWhenTheSailIsUnequippedOrTheModDisabled(bool unequip)
     {
         Host host = Jump("remote|give 3|equip", 1.6f, "wait 0.1");
         VindsailCloth remote = Cloth(host.Remote);
         Assert.True(remote.gameObject.activeSelf);
         Assert.Equal(new Color(0.55f, 0.68f, 0.74f, 1f), remote.GetComponentInChildren<MeshRenderer>(true).sharedMaterial.color);
-        host.Do("unequip");
-        host.Do("wait 0.1");
-        Assert.False(remote.gameObject.activeSelf);
+        if (unequip) host.Do("unequip");
+        VindsailPlugin.Enabled.Value = unequip;
+        try
+        {
+            host.Do("wait 0.1");
+            Assert.False(remote.gameObject.activeSelf || Cloth(host.Player).gameObject.activeSelf);
+        }
+        finally
+        {
+            VindsailPlugin.Enabled.Value = true;
+        }
     }
 
     [Fact]
