@@ -158,7 +158,7 @@ public class FlightTests
         Assert.True(remote.gameObject.activeSelf);
         Assert.Equal(new Color(0.55f, 0.68f, 0.74f, 1f), remote.GetComponentInChildren<MeshRenderer>(true).sharedMaterial.color);
         if (unequip) host.Do("unequip");
-        VindsailPlugin.Enabled.Value = unequip;
+        else VindsailPlugin.Enabled.Value = false;
         try
         {
             host.Do("wait 0.1");
