@@ -34,7 +34,7 @@ public class VindsailFlight : MonoBehaviour
     private VindsailCloth m_cloth;
     private int m_tier = 1;
     private bool m_open;
-    private float m_said;
+    private float m_quietUntil;
     private float m_bank;
     /// <summary>
     /// These defaults hold until an equipped kit supplies its tier's values.
@@ -411,8 +411,8 @@ public class VindsailFlight : MonoBehaviour
     private void Say(string text)
     {
         // At most one message shows every 1.6 s.
-        if (Time.time < m_said || m_player == null) return;
-        m_said = Time.time + 1.6f;
+        if (Time.time < m_quietUntil || m_player == null) return;
+        m_quietUntil = Time.time + 1.6f;
         m_player.Message(MessageHud.MessageType.Center, text, 0, null, false);
     }
 }
