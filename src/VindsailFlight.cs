@@ -21,7 +21,7 @@ public class VindsailFlight : MonoBehaviour
     private const string ZdoOpen = "VindsailOpen";
     private const string ZdoTier = "VindsailTier";
 
-    private static readonly AccessTools.FieldRef<Character, float> s_air =
+    private static readonly AccessTools.FieldRef<Character, float> s_maxAirAltitude =
         AccessTools.FieldRefAccess<Character, float>("m_maxAirAltitude");
     private static readonly AccessTools.FieldRef<Character, Rigidbody> s_body =
         AccessTools.FieldRefAccess<Character, Rigidbody>("m_body");
@@ -163,7 +163,7 @@ public class VindsailFlight : MonoBehaviour
         if (!Airborne()) return;
 
         // How far the player has already fallen from the highest point of this jump.
-        float dropped = s_air(m_player) - m_player.transform.position.y;
+        float dropped = s_maxAirAltitude(m_player) - m_player.transform.position.y;
         if (dropped < VindsailPlugin.MinDrop.Value)
         {
             // The message only appears from a 0.75 drop on, so a press right after a jump stays
@@ -372,7 +372,7 @@ public class VindsailFlight : MonoBehaviour
     internal void Pin()
     {
         if (m_player == null) return;
-        s_air(m_player) = m_player.transform.position.y;
+        s_maxAirAltitude(m_player) = m_player.transform.position.y;
     }
 
     private bool Airborne()
