@@ -205,8 +205,8 @@ public class VindsailFlight : MonoBehaviour
         // the landing counts no fall from before.
         if (m_player.GetStamina() <= drain)
         {
-            float empty = m_player.GetStamina();
-            if (empty > 0f) m_player.UseStamina(empty);
+            float rest = m_player.GetStamina();
+            if (rest > 0f) m_player.UseStamina(rest);
             Shut(true);
             Say("The cloth goes slack.");
             return;
